@@ -64,12 +64,10 @@ namespace FileXpress
             if(!same)
             {
                 form.listView4.BeginUpdate();
-                form.listView4.Items.Add(fileName);
                 // Columns are name, IP, source size and local size. DownloadFile reads them back
-                // by these indexes.
-                form.listView4.Items[form.listView4.Items.Count - 1].SubItems.Add(remoteIP.ToString());
-                form.listView4.Items[form.listView4.Items.Count - 1].SubItems.Add(sourceSize);
-                form.listView4.Items[form.listView4.Items.Count - 1].SubItems.Add(localSize);
+                // by these indexes, so the row is added whole.
+                form.listView4.Items.Add(new ListViewItem(new String[] { fileName, remoteIP.ToString(), sourceSize, localSize }));
+                dlQ.Add(fileName);
                 form.listView4.EndUpdate();
             }
         }
@@ -80,6 +78,7 @@ namespace FileXpress
             // Update ListView
             form.listView4.BeginUpdate();
             form.listView4.Items.RemoveAt(i);
+            dlQ.RemoveAt(i);
             form.listView4.EndUpdate();
         }
 
