@@ -89,11 +89,18 @@ namespace FileXpress
             {
                 for (int i = 0; i < form.listView4.Items.Count; i++)
                 {
+                    // The row is taken on the window's thread and kept, so rows that the user adds
+                    // or removes meanwhile neither move it nor get its updates
+                    ListViewItem row = null;
+                    form.Invoke((MethodInvoker)delegate { if (i < form.listView4.Items.Count) row = form.listView4.Items[i]; });
+                    if (row == null)
+                        break;
+
                     // Get IP from downloads tab
-                    string fileName = form.listView4.Items[i].Text;
-                    string IPString = form.listView4.Items[i].SubItems[1].Text;
-                    string sourceSize = form.listView4.Items[i].SubItems[2].Text;
-                    string localSize = form.listView4.Items[i].SubItems[3].Text;
+                    string fileName = row.Text;
+                    string IPString = row.SubItems[1].Text;
+                    string sourceSize = row.SubItems[2].Text;
+                    string localSize = row.SubItems[3].Text;
 
                     // Initialize TCP where In(listening) - Out(connect)
                     TcpClient dl = null;
@@ -109,6 +116,10 @@ namespace FileXpress
                     catch (Exception e)
                     {
                         MessageBox.Show(form, e.ToString(), "Download Initialization Error");
+                        if (dl != null)
+                            dl.Close();
+                        // Pause 3 s, as after each file
+                        request.Join(3000);
                         // break leaves the scan of the list. The outer while loop then starts
                         // again from the first row.
                         break;
@@ -130,6 +141,7 @@ namespace FileXpress
                     catch (Exception e)
                     {
                         MessageBox.Show(form, e.ToString(), "Download Sending Request Error");
+                        stream.Close();
                         break;
                     }
 
@@ -161,19 +173,23 @@ namespace FileXpress
                             writeF.Write(b, 0, read);
                             writeF.Flush();
 
-                            // Update size on list
-                            form.listView4.Items[i].SubItems[3].Text = tempSize.ToString();
+                            form.Invoke((MethodInvoker)delegate
+                            {
+                                // Update size on list
+                                row.SubItems[3].Text = tempSize.ToString();
 
-                            // Update progress bar
-                            form.progressBar1.Value = (int)(1000 * double.Parse(tempSize.ToString()) / double.Parse(sourceSize));
+                                // Update progress bar
+                                form.progressBar1.Value = tempSize >= long.Parse(sourceSize) ? 1000 : (int)(1000 * double.Parse(tempSize.ToString()) / double.Parse(sourceSize));
+                            });
                         }
-                        while (tempSize < long.Parse(sourceSize));
+                        while (read > 0 && tempSize < long.Parse(sourceSize));
                     }
                     catch (Exception e)
                     {
                         MessageBox.Show(form, e.ToString(), "Download File Error");
                         if (writeF != null)
                             writeF.Close();
+                        stream.Close();
                         break;
                     }
                     writeF.Close();
@@ -186,7 +202,12 @@ namespace FileXpress
                         if ((tempSize > long.Parse(sourceSize)) || (tempSize == long.Parse(sourceSize)))
                         {
                             // Remove from list
-                            RemoveDownload(i);
+                            form.Invoke((MethodInvoker)delegate
+                            {
+                                // unless the user removed the row meanwhile
+                                if (row.Index >= 0)
+                                    RemoveDownload(row.Index);
+                            });
                             // RemoveAt shifts later rows down one place, so the index steps back
                             // and the loop's increment lands on the row that now sits at i.
                             i--;
@@ -202,11 +223,12 @@ namespace FileXpress
 
                         // Close Stream
                         stream.Close();
-                        form.ListViewSetup(form.listView1);
+                        form.Invoke((MethodInvoker)delegate { form.ListViewSetup(form.listView1); });
                     }
                     catch (Exception e)
                     {
                         MessageBox.Show(form, e.ToString(), "Download Finish Error");
+                        stream.Close();
                     }
                     request.Join(3000);
                 }
@@ -240,11 +262,13 @@ namespace FileXpress
                 dl.Connect(remoteep);
                 NetworkStream stream = dl.GetStream();
                 int read = 0;
+                int total = 0;
                 byte[] b = new byte[1048576];
-                // The list is taken from a single read of at most 1 MB, and whatever arrived in
-                // that read is returned.
-                read = stream.Read(b, 0, b.Length);
-                fileList += Encoding.UTF8.GetString(b, 0, read);
+                // The server writes the whole list and closes, so reads go on until the end, up to
+                // 1 MB.
+                while ((read = stream.Read(b, total, b.Length - total)) > 0)
+                    total += read;
+                fileList += Encoding.UTF8.GetString(b, 0, total);
 
                 stream.Close();
                 dl.Close();
@@ -252,6 +276,7 @@ namespace FileXpress
             catch (Exception e)
             {
                 MessageBox.Show(form, e.ToString(), "Download File List Error");
+                dl.Close();
             }
 
             return fileList;
@@ -270,7 +295,7 @@ namespace FileXpress
                 dl.Close();
                 that = true;
             }
-            catch { }
+            catch { dl.Close(); }
 
             return that;
         }

@@ -93,8 +93,10 @@ namespace FileXpress
                 MessageBox.Show(this, "The peer " + ip + " is not running.", "Connect");
                 return;
             }
+            listView2.BeginUpdate();
             foreach (String line in client.DownloadFileList(ip).Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
                 listView2.Items.Add(new ListViewItem(line.Split('|')));
+            listView2.EndUpdate();
         }
 
         // Queues the selected peer files; a partial "(IP)name.fX" resumes from its length

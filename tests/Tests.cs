@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using FileXpress;
@@ -9,7 +10,7 @@ using FileXpress.Stubs;
 using Xunit;
 
 // One class: the tests share the peer's fixed ports, so they run one at a time. The download
-// thread changes the window's lists itself, so a test clicks only while that thread is idle.
+// thread changes the window's lists through the window's messages, which a waiting test runs.
 public class Tests : IDisposable
 {
     private String source = NewFolder(), save = NewFolder();
@@ -54,12 +55,22 @@ public class Tests : IDisposable
         form.button2.PerformClick();
     }
 
+    // Runs the window's messages until done, for 20 s at most
+    private static void Until(Func<bool> done)
+    {
+        for (int i = 0; i < 2000 && !done(); i++)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
     // Waits for the file's final name; the download thread then lists the folder and pauses 3 s
     private void WaitForFile(String folder, String name)
     {
-        for (int i = 0; i < 200 && !File.Exists(Path.Combine(folder, "(127.0.0.1)" + name)); i++)
-            Thread.Sleep(100);
-        Thread.Sleep(500);
+        Until(() => File.Exists(Path.Combine(folder, "(127.0.0.1)" + name)));
+        DateTime end = DateTime.Now.AddSeconds(0.5);
+        Until(() => DateTime.Now > end);
     }
 
     public void Dispose()
@@ -97,6 +108,15 @@ public class Tests : IDisposable
     }
 
     [Fact]
+    public void ConnectListsALongListWhole()
+    {
+        for (int i = 0; i < 1000; i++)
+            File.WriteAllText(Path.Combine(source, i + new String('x', 200)), "");
+        Connect();
+        Assert.Equal(1002, form.listView2.Items.Count);
+    }
+
+    [Fact]
     public void QueueKeepsOneRowANameAndIpAndRemoveTakesTheRow()
     {
         Client client = Open(save).client;
@@ -126,6 +146,43 @@ public class Tests : IDisposable
             Assert.Equal(File.ReadAllBytes(Path.Combine(source, name)), File.ReadAllBytes(Path.Combine(save, "(127.0.0.1)" + name)));
         Assert.Empty(form.listView4.Items);
         Assert.Equal(new[] { "(127.0.0.1)a.bin|3000000", "(127.0.0.1)b.txt|5" }, Rows(form.listView1));
+    }
+
+    // A file that shrank on the peer since it was listed stays queued at what arrived
+    [Fact]
+    public void DownloadGoesOnAfterAShortFileAndFetchesAnEmptyOne()
+    {
+        Connect();
+        File.WriteAllText(Path.Combine(source, "b.txt"), "hi");
+        File.WriteAllText(Path.Combine(source, "e"), "");
+        Download("b.txt");
+        form.client.AddDownload("e", IPAddress.Loopback, "0", "0");
+        WaitForFile(save, "e");
+        Assert.Equal(new[] { "b.txt|127.0.0.1|5|2" }, Rows(form.listView4));
+    }
+
+    // Removing the row in transfer, here from a peer that sends its file byte by byte
+    [Fact]
+    public void RemovingTheRowInTransferKeepsTheNextQueued()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 2007);
+        listener.Start();
+        Client client = Open(save).client;
+        client.AddDownload("y", IPAddress.Loopback, "2", "0");
+        client.AddDownload("z", IPAddress.Loopback, "1", "0");
+        Until(listener.Pending);
+        using (NetworkStream stream = listener.AcceptTcpClient().GetStream())
+        {
+            stream.Read(new byte[100], 0, 100);
+            stream.WriteByte(1);
+            Until(() => form.listView4.Items[0].SubItems[3].Text == "1");
+            form.listView4.Items[0].Selected = true;
+            form.button3.PerformClick();
+            stream.WriteByte(2);
+        }
+        listener.Stop();
+        WaitForFile(save, "y");
+        Assert.Equal(new[] { "z|127.0.0.1|1|0" }, Rows(form.listView4));
     }
 
     [Fact]
