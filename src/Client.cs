@@ -285,7 +285,7 @@ namespace FileXpress
         public bool CheckServerStatus(IPAddress remoteIP)
         {
             // This is true only when a TCP connection to port 2006 succeeds. No data is exchanged.
-            bool that = false;
+            bool online = false;
 
             IPEndPoint remoteep = new IPEndPoint(remoteIP, 2006);
             TcpClient dl = new TcpClient();
@@ -293,11 +293,11 @@ namespace FileXpress
             {
                 dl.Connect(remoteep);
                 dl.Close();
-                that = true;
+                online = true;
             }
             catch { dl.Close(); }
 
-            return that;
+            return online;
         }
 
         public void StopDownloading()
