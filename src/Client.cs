@@ -179,7 +179,7 @@ namespace FileXpress
                                 row.SubItems[3].Text = tempSize.ToString();
 
                                 // Update progress bar
-                                form.progressBar1.Value = tempSize >= long.Parse(sourceSize) ? 1000 : (int)(1000 * double.Parse(tempSize.ToString()) / double.Parse(sourceSize));
+                                form.progressBar1.Value = tempSize >= long.Parse(sourceSize) ? form.progressBar1.Maximum : (int)(form.progressBar1.Maximum * tempSize / double.Parse(sourceSize));
                             });
                         }
                         while (read > 0 && tempSize < long.Parse(sourceSize));
@@ -199,7 +199,7 @@ namespace FileXpress
                         /* Determine whether file downloaded successfully -> 
                          * Rename
                          */
-                        if ((tempSize > long.Parse(sourceSize)) || (tempSize == long.Parse(sourceSize)))
+                        if (tempSize >= long.Parse(sourceSize))
                         {
                             // Remove from list
                             form.Invoke((MethodInvoker)delegate
